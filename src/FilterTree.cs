@@ -345,6 +345,9 @@ namespace Nordetra.ServiceModel.Query
                 case FilterNodeType.EqualsOperator:
                     this.VisitEqualsOperator(filterTree);
                     break;
+                case FilterNodeType.NotEqualsOperator:
+                    this.VisitNotequalsOperator(filterTree);
+                    break;
                 case FilterNodeType.GreaterThanOrEqualOperator:
                     this.VisitGreaterThanOrEqualOperator(filterTree);
                     break;
