@@ -125,7 +125,7 @@ namespace Nordetra.ServiceModel.Query
                     this.Type = FilterNodeType.IntLiteral;
                     // Int32.Parse throws OverflowException for literals outside the int range, for
                     // example "2147483648", so such a filter fails here rather than in the parser.
-                    this.Value = Int32.Parse(tree.Token.Text);
+                    this.Value = Int32.Parse(tree.Token.Text, System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 case stringToken:
                     this.Type = FilterNodeType.StringLiteral;

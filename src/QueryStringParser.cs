@@ -43,10 +43,10 @@ namespace Nordetra.ServiceModel.Query
                 // int.Parse throws FormatException on an empty or non-numeric value and
                 // OverflowException on values outside the int range; negative values are accepted.
                 if (parameters.AllKeys.Contains(skipName, StringComparer.InvariantCultureIgnoreCase))
-                    this.Skip = int.Parse(parameters[skipName]);
+                    this.Skip = int.Parse(parameters[skipName], System.Globalization.CultureInfo.InvariantCulture);
 
                 if (parameters.AllKeys.Contains(topName, StringComparer.InvariantCultureIgnoreCase))
-                    this.Top = int.Parse(parameters[topName]);
+                    this.Top = int.Parse(parameters[topName], System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.ServiceModel;
 using Xunit;
 
@@ -90,6 +91,24 @@ namespace Nordetra.ServiceModel.Query.Tests
             Assert.True(and.Children[0].Children[1].Children[1].BoolValue);
             Assert.Equal(-3, and.Children[1].Children[1].IntValue);
             Assert.Equal("AndOperator:", and.ToString());
+        }
+
+        [Fact]
+        public void NegativeIntegersParseWhateverTheCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+            try
+            {
+                var parser = new QueryStringParser("$filter=Age lt -3&$skip=-2&$top=-1");
+                Assert.Equal(-3, parser.Filter.Children[0].Children[1].IntValue);
+                Assert.Equal(-2, parser.Skip);
+                Assert.Equal(-1, parser.Top);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]
