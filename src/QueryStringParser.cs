@@ -1,6 +1,5 @@
 using System;
 using Antlr.Runtime;
-using Antlr.Runtime.Tree;
 using System.ServiceModel;
 using System.Text;
 using System.Linq;
@@ -87,8 +86,7 @@ namespace Nordetra.ServiceModel.Query
                 throw new FaultException(stringBuilder.ToString());
             }
 
-            var result = (CommonTree)soapQuery_return.Tree;
-            return FilterTree.GetTree(result);
+            return FilterTree.GetTree(soapQuery_return.Tree);
         }
 
         private void checkParameters(System.Collections.Specialized.NameValueCollection parameters)
