@@ -62,7 +62,7 @@ namespace Nordetra.ServiceModel.Query
             var queryLexer = new SimpleQueryLexer(new ANTLRStringStream(filter));
             var tokenStream = new CommonTokenStream(queryLexer);
             var queryParser = new SimpleQueryParser(tokenStream);
-            var soapQuery_return = queryParser.boolCommonExpression();
+            var expression = queryParser.boolCommonExpression();
 
             // Any lexer or parser error turns the whole filter into a fault whose message includes
             // the original filter text; no partial tree is returned.
@@ -86,7 +86,7 @@ namespace Nordetra.ServiceModel.Query
                 throw new FaultException(stringBuilder.ToString());
             }
 
-            return FilterTree.GetTree(soapQuery_return.Tree);
+            return FilterTree.GetTree(expression.Tree);
         }
 
         private void checkParameters(System.Collections.Specialized.NameValueCollection parameters)
